@@ -335,7 +335,8 @@ namespace WelmeLin
                     + "'" + _sessionlogid + "'," + _corpcode + "," + _loccode + "," + _onboardingportalappid + ",Now(),Now(),'F','" + (errormessage ?? "").Replace("'", "''") + "','M')";
 
 
-                return DBConnection.ExecuteCommand(sqlstmt, "DSN=" + _staffcomdsn + staffcomlogincredentails);
+                errmessage = DBConnection.ExecuteCommand(sqlstmt, "DSN=" + _staffcomdsn + staffcomlogincredentails);
+                return errmessage.Length != 0 ? errmessage : errormessage;
             }
             catch (Exception err)
             { return err.Message; }

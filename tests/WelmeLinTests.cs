@@ -150,7 +150,10 @@ namespace WelmeLin.Tests
             Assert.Equal(message == null ? 0 : 1, Count("select count(*) from online_sync_session_log"));
             Assert.Equal(message == null ? 0 : 1, Count("select count(*) from online_sync_session_log_details"));
             if (message != null)
+            {
                 Assert.Equal(1, FailedSessions(message));
+                Assert.Contains(message, File.ReadAllText(DebugLog));
+            }
         }
 
         [Fact]
