@@ -41,7 +41,7 @@ namespace WelmeLin.Tests
             Timer.Enabled = false;
         }
 
-        static int Count(string sql, params object[] values)
+        static int Sql(string sql, params object[] values)
         {
             using (OdbcConnection connection = new OdbcConnection("DSN=StaffCom;uid=staffcom_app_user"))
             using (OdbcCommand command = new OdbcCommand(sql, connection))
@@ -59,20 +59,20 @@ namespace WelmeLin.Tests
         /// </summary>
         static void Seed(int frequency, string thisInstalled, string otherInstalled)
         {
-            Count("delete from online_sync_session_log_details");
-            Count("delete from online_sync_session_log");
-            Count("delete from workstations");
-            Count("update location_info set online_sync_frequency = ?", frequency);
+            Sql("delete from online_sync_session_log_details");
+            Sql("delete from online_sync_session_log");
+            Sql("delete from workstations");
+            Sql("update location_info set online_sync_frequency = ?", frequency);
             if (thisInstalled != null)
-                Count("insert into workstations values (1, 1, ?, ?)", Environment.MachineName, thisInstalled);
+                Sql("insert into workstations values (1, 1, ?, ?)", Environment.MachineName, thisInstalled);
             if (otherInstalled != null)
-                Count("insert into workstations values (1, 1, ?, ?)", "OTHER-WORKSTATION", otherInstalled);
+                Sql("insert into workstations values (1, 1, ?, ?)", "OTHER-WORKSTATION", otherInstalled);
             File.Delete(DebugLog);
         }
 
         static int FailedSessions(string message)
         {
-            return Count("select count(*) from online_sync_session_log l join online_sync_session_log_details d " +
+            return Sql("select count(*) from online_sync_session_log l join online_sync_session_log_details d " +
                 "on d.online_sync_session_log_id = l.online_sync_session_log_id where d.status_ind = 'F' " +
                 "and d.record_ind = 'M' and d.portal_id = 7 and d.session_comments = ?", message);
         }
@@ -147,8 +147,8 @@ namespace WelmeLin.Tests
             Call("_timer_Elapsed", null, null);
 
             Assert.Equal(60000, Timer.Interval);
-            Assert.Equal(message == null ? 0 : 1, Count("select count(*) from online_sync_session_log"));
-            Assert.Equal(message == null ? 0 : 1, Count("select count(*) from online_sync_session_log_details"));
+            Assert.Equal(message == null ? 0 : 1, Sql("select count(*) from online_sync_session_log"));
+            Assert.Equal(message == null ? 0 : 1, Sql("select count(*) from online_sync_session_log_details"));
             if (message != null)
             {
                 Assert.Equal(1, FailedSessions(message));
