@@ -31,6 +31,10 @@ namespace WelmeLin
         /// location frequency until one is applied.
         /// </summary>
         static bool defaultTimerSet = false;
+        /// <summary>
+        /// 1 while a tick runs, so that ticks never overlap.
+        /// </summary>
+        static int tickRunning = 0;
         static string staffcomlogincredentails = ";uid=staffcom_app_user;pwd=<password>";
 
         static LFIDBConnection DBConnection = new LFIDBConnection();
@@ -66,62 +70,74 @@ namespace WelmeLin
 
         /// <summary>
         /// Elapsed fires on a thread-pool thread. AutoReset stays true, so the next tick can come
-        /// while a long sync is still waiting here.
+        /// while a long sync is still waiting here; that tick does nothing.
         /// </summary>
         static void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            string errormessage = "";
-            Services.CreateDebugFiles("At " + DateTime.Now.ToString() + " Called Online Sync EXE File : " + _onlinesync_exe_filename + "\r\n", true);
-
-
-            Process proc = new Process();
-
+            // A tick that comes while the last one still runs leaves its sync alone.
+            if (Interlocked.Exchange(ref tickRunning, 1) == 1)
+                return;
             try
             {
-                //Kill any Crashed Processes
-                foreach (Process _proc in Process.GetProcessesByName("Sc_OnlineSync"))
+                string errormessage = "";
+                Services.CreateDebugFiles("At " + DateTime.Now.ToString() + " Called Online Sync EXE File : " + _onlinesync_exe_filename + "\r\n", true);
+
+
+                Process proc = new Process();
+
+                try
                 {
-                    _proc.Kill();
+                    //Kill any Crashed Processes
+                    foreach (Process _proc in Process.GetProcessesByName("Sc_OnlineSync"))
+                    {
+                        _proc.Kill();
+                        _proc.Dispose();
+                    }
+
+                    proc.StartInfo.CreateNoWindow = false;
+                    proc.StartInfo.UseShellExecute = false;
+                    proc.StartInfo.FileName = _onlinesync_exe_filename;
+
+                    proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+
+                    // Arguments are "Y" and the DSN, separated by a space; a DSN containing spaces
+                    // would split into extra arguments.
+                    proc.StartInfo.Arguments = "Y" + " " + _staffcomdsn;
+                    proc.Start();
+
+                    // Blocks the timer thread until the sync program ends, so the reschedule below
+                    // happens only after the run.
+                    proc.WaitForExit();
+                }
+                catch (Exception err)
+                {
+                    errormessage = err.Message;
                 }
 
-                proc.StartInfo.CreateNoWindow = false;
-                proc.StartInfo.UseShellExecute = false;
-                proc.StartInfo.FileName = _onlinesync_exe_filename;
 
-                proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                // After WaitForExit this branch runs only if the process is still alive; when Start
+                // threw, HasExited is never read.
+                if (errormessage.Length == 0 && !proc.HasExited)
+                {
+                    proc.Kill();
+                }
+                proc.Dispose();
 
-                // Arguments are "Y" and the DSN, separated by a space; a DSN containing spaces
-                // would split into extra arguments.
-                proc.StartInfo.Arguments = "Y" + " " + _staffcomdsn;
-                proc.Start();
+                if (errormessage.Length != 0)
+                {
+                    Services.CreateDebugFiles(errormessage, true);
+                }
 
-                // Blocks the timer thread until the sync program ends, so the reschedule below
-                // happens only after the run.
-                proc.WaitForExit();
+
+                // The interval is changed once; later ticks keep that frequency and do not read the
+                // database again.
+                if (defaultTimerSet)
+                    SetNewTimerMinutes();
             }
-            catch (Exception err)
+            finally
             {
-                errormessage = err.Message;
+                tickRunning = 0;
             }
-
-
-            // After WaitForExit this branch runs only if the process is still alive; when Start
-            // threw, HasExited is never read.
-            if (errormessage.Length == 0 && !proc.HasExited)
-            {
-                proc.Kill();
-            }
-
-            if (errormessage.Length != 0)
-            {
-                Services.CreateDebugFiles(errormessage, true);
-            }
-
-
-            // The interval is changed once; later ticks keep that frequency and do not read the
-            // database again.
-            if (defaultTimerSet)
-                SetNewTimerMinutes();
         }
 
 

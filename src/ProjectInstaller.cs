@@ -20,6 +20,7 @@ namespace WelmeLin
         {
             ServiceController sc = new ServiceController(serviceInstaller1.ServiceName);
             sc.Start();
+            sc.Dispose();
         }
     }
 }

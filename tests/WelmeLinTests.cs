@@ -135,6 +135,33 @@ namespace WelmeLin.Tests
             Assert.Contains("Corp Code : 1\r\nLoc Code : 1\r\nOnline Frequency Minutes : 5\r\n", File.ReadAllText(DebugLog));
         }
 
+        [Fact]
+        public void Tick_WhileTheLastSyncStillRuns_LeavesItAlone()
+        {
+            Seed(5, "Y", null);
+            string calls = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("SC_ONLINESYNC_CALLS", calls);
+            Environment.SetEnvironmentVariable("SC_ONLINESYNC_SECONDS", "5");
+            try
+            {
+                Start();
+                Thread first = new Thread(() => Call("_timer_Elapsed", null, null));
+                first.Start();
+                for (int i = 0; i < 100 && !File.Exists(calls); i++)
+                    Thread.Sleep(100);
+                Call("_timer_Elapsed", null, null);
+                first.Join();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SC_ONLINESYNC_CALLS", null);
+                Environment.SetEnvironmentVariable("SC_ONLINESYNC_SECONDS", null);
+            }
+
+            Assert.Equal("Y StaffCom\n", File.ReadAllText(calls));
+            Assert.Equal(300000, Timer.Interval);
+        }
+
         [Theory]
         [InlineData(5, null, "Y", "Not able to Query System Configuration in DSN : StaffCom")]
         [InlineData(5, "N", null, "None of the Workstation marked as Online Synchronization service installed.")]
