@@ -61,7 +61,7 @@ namespace WelmeLin
                 _timer.Elapsed += new ElapsedEventHandler(_timer_Elapsed);
                 _timer.Enabled = true;
 
-                Services.CreateDebugFiles("Initial Timer Set to " + ConfigurationSettings.AppSettings["START_DELAY_MINUTES"].ToString() + " Minutes\r\n", true);
+                Services.CreateDebugFiles("Initial Timer Set to " + ConfigurationSettings.AppSettings["START_DELAY_MINUTES"] + " Minutes\r\n", true);
           
 
         }
