@@ -306,7 +306,6 @@ namespace WelmeLin
 
                 //Get Primary Key for Session Log ID  
                 sqlstmt = "select sf_CreateUniqueIdentifier(" + _corpcode + "," + _loccode + ", sf_getSequence('online_sync_session_log_id', " + _corpcode + "," + _loccode + ")) as SessionLogId from dummy";
-                _newdataset = new DataSet();
                 DBConnection.ExecuteSEL(_newdataset, sqlstmt, "DSN=" + _staffcomdsn + staffcomlogincredentails);
                 if (_newdataset == null)
                 {
